@@ -3,7 +3,6 @@ using ClosedXML.Excel;
 using CsvHelper;
 using CsvHelper.Configuration;
 using DalteTix.Domain.Entities;
-using DalteTix.Domain.Enums;
 using DalteTix.Application.Interfaces;
 using DalteTix.Application.Services;
 

@@ -20,7 +20,7 @@ public class StudentService
     public Task<Student?> GetByIdAsync(Guid id) => _students.GetByIdAsync(id);
     public Task<Student?> GetByMatriculaAsync(string matricula) => _students.GetByMatriculaAsync(matricula);
 
-    public async Task<(bool ok, Student? student, string? error)> CreateAsync(
+    public async Task<(bool Success, Student? Student, string? Message)> CreateAsync(
         string matricula, string nombre, string apellidoPaterno,
         string? apellidoMaterno = null, string? curp = null, string? telefono = null, string? contactoTutor = null)
     {

@@ -30,7 +30,7 @@ public class PartialRepository : IPartialRepository
     {
         using var conn = _db.CreateConnection();
         return await conn.QueryFirstOrDefaultAsync<Partial>(
-            "SELECT * FROM Partials WHERE GroupSubjectId=@id AND Status='Abierto' ORDER BY Number LIMIT 1",
+            "SELECT * FROM Partials WHERE GroupSubjectId=@id AND Status='Open' ORDER BY Number LIMIT 1",
             new { id = groupSubjectId.ToString() });
     }
 

@@ -5,7 +5,6 @@ using DalteTix.Domain.Entities;
 using DalteTix.Application.Services;
 using DalteTix.Application.Interfaces;
 using System.Collections;
-using DalteTix.Application.DTOs;
 using QuestPDF.Fluent;
 using QuestPDF.Helpers;
 using QuestPDF.Infrastructure;
@@ -68,7 +67,7 @@ public class ImportExportService
         for (int i = 1; i <= headerRow.LastCellUsed()?.Address.ColumnNumber; i++)
         {
             var header = headerRow.Cell(i).GetString().Trim().ToLowerInvariant();
-            if (header.Contains("matri") || header.Contains("control") || (header.Contains("id") && !header.Contains("apellido"))) colMatricula = i;
+            if (header.Contains("matr") || header.Contains("control") || (header.Contains("id") && !header.Contains("apellido"))) colMatricula = i;
             else if (header.Contains("paterno") || header.Contains("primer apellido")) colPaterno = i;
             else if (header.Contains("materno") || header.Contains("segundo apellido")) colMaterno = i;
             else if (header.Contains("nombre")) colNombre = i;
@@ -178,7 +177,7 @@ public class ImportExportService
             {
                 var h = kvp.Key.ToLowerInvariant();
                 var v = kvp.Value?.ToString()?.Trim() ?? "";
-                if (h.Contains("matri") || (h.Contains("id") && !h.Contains("apellido"))) matricula = v;
+                if (h.Contains("matr") || (h.Contains("id") && !h.Contains("apellido"))) matricula = v;
                 else if (h.Contains("paterno")) paterno = v;
                 else if (h.Contains("materno")) materno = v;
                 else if (h.Contains("nombre")) nombre = v;
