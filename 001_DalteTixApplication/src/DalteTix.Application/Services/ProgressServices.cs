@@ -227,7 +227,7 @@ public class ActivityService
     public Task<IEnumerable<ActivityGrade>> GetGradesByStudentAndPartialAsync(Guid studentId, Guid partialId) =>
         _repo.GetGradesByStudentAndPartialAsync(studentId, partialId);
 
-    public async Task<(bool Success, Activity? Value, string? ErrorMessage)> CreateAsync(
+    public async Task<(bool Success, Activity? Activity, string? Error)> CreateAsync(
         Guid partialId, string name, decimal maxScore = 10m, decimal? weight = null)
     {
         var partial = await _partials.GetByIdAsync(partialId);

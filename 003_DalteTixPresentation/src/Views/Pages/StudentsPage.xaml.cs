@@ -73,7 +73,7 @@ public partial class StudentsPage : Page
             foreach (var g in _groups)
             {
                 var enrollments = (await App.Services.EnrollmentService.GetByGroupAsync(g.Id))
-                    .Where(e => e.Status == EnrollmentStatus.Active);
+                    .Where(e => e.Status == EnrollmentStatus.Activo);
                 foreach (var e in enrollments)
                 {
                     if (!studentGroupMap.ContainsKey(e.StudentId))
@@ -104,8 +104,8 @@ public partial class StudentsPage : Page
 
                 var style = s.Estado switch
                 {
-                    StudentStatus.Active => badgeActive,
-                    StudentStatus.Inactive => badgeInactive,
+                    StudentStatus.Activo => badgeActive,
+                    StudentStatus.Inactivo => badgeInactive,
                     _ => badgeWarn
                 };
 
@@ -158,7 +158,7 @@ public partial class StudentsPage : Page
 
         var result = filtered.OrderBy(r => r.Student.ApellidoPaterno).ThenBy(r => r.Student.Nombre).ToList();
         GridStudents.ItemsSource = result;
-        var activos = result.Count(r => r.Student.Estado == StudentStatus.Active);
+        var activos = result.Count(r => r.Student.Estado == StudentStatus.Activo);
         TxtSummary.Text = $"Total: {result.Count} alumno(s) | {activos} activo(s)";
     }
 
@@ -198,8 +198,8 @@ public partial class StudentsPage : Page
     {
         if (sender is Button btn && btn.Tag is StudentCatalogRow row)
         {
-            var nextStatus = (row.Student.Estado == StudentStatus.Active) ? StudentStatus.Inactive : StudentStatus.Active;
-            var actionText = (nextStatus == StudentStatus.Active) ? "activar" : "dar de baja";
+            var nextStatus = (row.Student.Estado == StudentStatus.Activo) ? StudentStatus.Inactivo : StudentStatus.Activo;
+            var actionText = (nextStatus == StudentStatus.Activo) ? "activar" : "dar de baja";
 
             var result = System.Windows.MessageBox.Show(
                 $"¿Está seguro de que desea {actionText} al alumno {row.NombreCompleto} ({row.Matricula})?",

@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using DalteTix.Application.DTOs;
 
 namespace DalteTix.Presentation.Views.Pages;
 
@@ -44,7 +43,7 @@ public partial class DashboardPage : System.Windows.Controls.Page
                     totalAlumnos += enrollments.Count(e => e.Status == DalteTix.Domain.Entities.EnrollmentStatus.Activo);
 
                     var partials = await App.Services.PartialService.GetByGroupSubjectAsync(gs.Id);
-                    var activePartial = partials.FirstOrDefault(p => p.Status == DalteTix.Domain.Entities.PartialStatus.Abierto);
+                    var activePartial = partials.FirstOrDefault(p => p.Status == DalteTix.Domain.Entities.PartialStatus.Open);
                     if (activePartial != null) totalParciales++;
 
                     var subject = (await App.Services.Subjects.GetAllAsync()).FirstOrDefault(s => s.Id == gs.SubjectId);

@@ -30,7 +30,7 @@ public partial class GroupDetailPage : Page
 
         var enrollments = await App.Services.EnrollmentService.GetByGroupAsync(_groupId);
         var rows = new List<object>();
-        foreach (var en in enrollments.Where(e => e.Status == EnrollmentStatus.Active))
+        foreach (var en in enrollments.Where(e => e.Status == EnrollmentStatus.Activo))
         {
             var est = await App.Services.StudentService.GetByIdAsync(en.StudentId);
             if (est is not null)
