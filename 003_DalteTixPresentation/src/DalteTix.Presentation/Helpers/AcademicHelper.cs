@@ -1,3 +1,4 @@
+using DalteTix.Application.Calculation;
 using DalteTix.Domain.Entities;
 using System;
 using System.Collections.Generic;
@@ -125,5 +126,26 @@ public static class AcademicHelper
         }
 
         return students.OrderBy(s => s.ApellidoPaterno).ThenBy(s => s.Nombre).ToList();
+    }
+
+    /// <summary>
+    /// Reúne los datos de un alumno en un parcial, como el libro de calificaciones, y calcula su calificación.
+    /// </summary>
+    public static async Task<PartialGradeResult> CalculatePartialAsync(EvaluationConfiguration config, Guid studentId, Partial partial)
+    {
+        var services = App.Services!;
+        var internalExam = await services.Exams.GetInternalExamByPartialAsync(partial.Id);
+        var deptExam = await services.Exams.GetDepartmentalExamByPartialAsync(partial.Id);
+
+        return GradeCalculationEngine.CalculatePartial(
+            studentId, partial.Id, config,
+            await services.Attendance.GetRecordsByStudentAndPartialAsync(studentId, partial.Id),
+            await services.Activities.GetByPartialAsync(partial.Id),
+            await services.Activities.GetGradesByStudentAndPartialAsync(studentId, partial.Id),
+            await services.Participation.GetByStudentAndPartialAsync(studentId, partial.Id),
+            await services.Discipline.GetByStudentAndPartialAsync(studentId, partial.Id),
+            internalExam, internalExam != null ? await services.Exams.GetInternalGradeAsync(internalExam.Id, studentId) : null,
+            deptExam, deptExam != null ? await services.Exams.GetDepartmentalGradeAsync(deptExam.Id, studentId) : null,
+            await services.RecoveryService.GetPartialRecoveryAsync(partial.Id, studentId));
     }
 }

@@ -20,11 +20,13 @@ public partial class MainWindow : Window
         {
             "Grupos" => new GroupsPage(),
             "Alumnos" => new StudentsPage(),
+            "Materias" => new SubjectsPage(),
             "Asistencia" => new AttendancePage(),
             "Actividades" => new ActivitiesPage(),
             "Calificaciones" => new GradeBookPage(),
             "ImportarExportar" => new ImportExportPage(),
             "Auditoria" => new AuditPage(),
+            "Configuracion" => new ConfigurationPage(),
             _ => new DashboardPage()
         };
         MainFrame.Navigate(page);

@@ -1,8 +1,19 @@
 using System.Windows;
 using System.Windows.Controls;
+using DalteTix.Application.Calculation;
 using DalteTix.Domain.Entities;
+using DalteTix.Presentation.Helpers;
 
 namespace DalteTix.Presentation.Views.Pages;
+
+public class PartialGradeRow
+{
+    public Partial Partial { get; set; } = null!;
+    public PartialGradeResult Result { get; set; } = null!;
+    public string Nombre => Partial.Name;
+    public string CalculadaDisplay => GradeCalculationEngine.Round(Result.CalculatedGrade).ToString("F1");
+    public string EfectivaDisplay => GradeCalculationEngine.Round(Result.EffectiveGrade).ToString("F1") + (Result.HasRecovery ? " ®" : "");
+}
 
 public partial class PartialDetailPage : Page
 {
@@ -22,9 +33,44 @@ public partial class PartialDetailPage : Page
         var st = await App.Services.Students.GetByIdAsync(_studentId);
         if (st is not null)
             TxtStudentName.Text = $"{st.NombreCompleto} — {st.Matricula}";
+        await LoadPartialsAsync();
     }
 
-    private void OnApplyRecovery(object sender, RoutedEventArgs e)
+    private async Task LoadPartialsAsync()
     {
+        var config = await App.Services.EvaluationConfigService.GetByGroupSubjectAsync(_groupSubjectId);
+        if (config is null) return;
+
+        var rows = new List<PartialGradeRow>();
+        foreach (var partial in (await App.Services.PartialService.GetByGroupSubjectAsync(_groupSubjectId)).OrderBy(p => p.Number))
+            rows.Add(new PartialGradeRow { Partial = partial, Result = await AcademicHelper.CalculatePartialAsync(config, _studentId, partial) });
+        GridParciales.ItemsSource = rows;
+    }
+
+    private async void OnApplyRecovery(object sender, RoutedEventArgs e)
+    {
+        if (GridParciales.SelectedItem is not PartialGradeRow row)
+        {
+            MessageBox.Show("Seleccione un parcial.", "Validación", MessageBoxButton.OK, MessageBoxImage.Warning);
+            return;
+        }
+        if (!decimal.TryParse(TxtCalificacion.Text.Trim(), System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out var grade))
+        {
+            MessageBox.Show("Escriba una calificación numérica (ej. 8.5).", "Validación", MessageBoxButton.OK, MessageBoxImage.Warning);
+            return;
+        }
+
+        var (success, error) = await App.Services.RecoveryService.ApplyPartialRecoveryAsync(
+            row.Partial.Id, _studentId, row.Result.CalculatedGrade, grade, TxtRazon.Text.Trim());
+        if (!success)
+        {
+            MessageBox.Show(error, "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+            return;
+        }
+
+        MessageBox.Show($"Recuperación aplicada en {row.Nombre}.", "Recuperación", MessageBoxButton.OK, MessageBoxImage.Information);
+        TxtCalificacion.Text = "";
+        TxtRazon.Text = "";
+        await LoadPartialsAsync();
     }
 }

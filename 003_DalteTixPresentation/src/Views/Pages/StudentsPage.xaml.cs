@@ -215,6 +215,22 @@ public partial class StudentsPage : Page
         }
     }
 
+    private async void OnCambioGrupo(object sender, RoutedEventArgs e)
+    {
+        if (sender is Button btn && btn.Tag is StudentCatalogRow row)
+        {
+            var dialog = new ChangeGroupDialog(row.Id, row.GrupoId)
+            {
+                Owner = System.Windows.Window.GetWindow(this)
+            };
+
+            if (dialog.ShowDialog() == true)
+            {
+                await LoadStudentsAsync();
+            }
+        }
+    }
+
     private async void OnEliminarAlumno(object sender, RoutedEventArgs e)
     {
         if (sender is Button btn && btn.Tag is StudentCatalogRow row)
