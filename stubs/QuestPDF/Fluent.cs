@@ -128,10 +128,10 @@ public class TextSpanDescriptor
 {
     internal TextStyle Style { get; } = new();
 
-    public TextSpanDescriptor FontSize(float value) { Style.FontSize(value); return this; }
-    public TextSpanDescriptor Bold() { Style.Bold(); return this; }
-    public TextSpanDescriptor SemiBold() { Style.SemiBold(); return this; }
-    public TextSpanDescriptor FontColor(string color) { Style.FontColor(color); return this; }
+    public TextSpanDescriptor FontSize(float value) { Style.Size = value; return this; }
+    public TextSpanDescriptor Bold() { Style.IsBold = true; return this; }
+    public TextSpanDescriptor SemiBold() => Bold();
+    public TextSpanDescriptor FontColor(string color) { Style.Color = color; return this; }
 }
 
 public class TextDescriptor

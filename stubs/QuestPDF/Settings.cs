@@ -12,7 +12,7 @@ namespace QuestPDF
 
 namespace QuestPDF.Infrastructure
 {
-    public enum LicenseType { Community, Professional, Enterprise }
+    public enum LicenseType { Professional }
 
     public interface IContainer { }
 
@@ -25,9 +25,6 @@ namespace QuestPDF.Infrastructure
         internal string? Color { get; set; }
 
         public TextStyle FontSize(float value) { Size = value; return this; }
-        public TextStyle Bold() { IsBold = true; return this; }
-        public TextStyle SemiBold() => Bold();
-        public TextStyle FontColor(string color) { Color = color; return this; }
     }
 }
 
@@ -43,6 +40,5 @@ namespace QuestPDF.Helpers
     public static class Colors
     {
         public const string White = "#FFFFFF";
-        public const string Black = "#000000";
     }
 }
