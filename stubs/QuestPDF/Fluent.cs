@@ -17,14 +17,11 @@ public class Document
     }
 
     public void GeneratePdf(string filePath) => PdfRenderer.Render(_pages, filePath);
+}
 
-    private sealed class DocumentContainer(List<PageDescriptor> pages) : IDocumentContainer
-    {
-        public List<PageDescriptor> Pages { get; } = pages;
-    }
-
-    internal static void AddPage(IDocumentContainer container, PageDescriptor page) =>
-        ((DocumentContainer)container).Pages.Add(page);
+internal sealed class DocumentContainer(List<PageDescriptor> pages) : IDocumentContainer
+{
+    public List<PageDescriptor> Pages { get; } = pages;
 }
 
 public static class DocumentContainerExtensions
@@ -33,7 +30,7 @@ public static class DocumentContainerExtensions
     {
         var page = new PageDescriptor();
         handler(page);
-        Document.AddPage(document, page);
+        ((DocumentContainer)document).Pages.Add(page);
     }
 }
 

@@ -13,9 +13,9 @@ internal sealed class Canvas(XGraphics graphics, TextStyle defaultStyle, PageInf
 {
     private static readonly string FontFamily = OperatingSystem.IsWindows() ? "Arial" : "DejaVu Sans";
 
-    public XGraphics Graphics { get; set; } = graphics;
+    public XGraphics Graphics { get; } = graphics;
     public TextStyle DefaultStyle { get; } = defaultStyle;
-    public PageInfo Page { get; set; } = page;
+    public PageInfo Page { get; } = page;
 
     public XFont Font(TextStyle style) => new(FontFamily, style.Size ?? DefaultStyle.Size ?? 12,
         style.IsBold ?? DefaultStyle.IsBold ?? false ? XFontStyle.Bold : XFontStyle.Regular);
