@@ -7,7 +7,7 @@ namespace DalteTix.Tests;
 public class ImportExportTests : ServiceTestBase
 {
     [Fact]
-    public async Task The_template_and_a_csv_file_create_and_enroll_students_once()
+    public async Task The_template_and_a_csv_file_create_and_enroll_students_once_and_count_only_those_enrolled()
     {
         var (cycle, group) = await CycleAndGroupAsync();
         var template = Path.Combine(Folder, "plantilla.xlsx");
@@ -26,7 +26,8 @@ public class ImportExportTests : ServiceTestBase
                                "20260001,Juan Carlos,Pérez,López\n");
         var fromCsv = await Services.ImportExport.ImportStudentsAsync(csv, cycle.Id, other.Id);
 
-        Assert.Equal((3, 2), (fromCsv.TotalRows, fromCsv.ImportedCount));
+        Assert.Equal((3, 1), (fromCsv.TotalRows, fromCsv.ImportedCount));
+        Assert.StartsWith("Fila 4: El alumno ya tiene una inscripción activa", Assert.Single(fromCsv.Errors));
         Assert.Equal(3, (await Services.StudentService.GetAllAsync()).Count());
         Assert.Single(await Services.EnrollmentService.GetByGroupAsync(other.Id));
         Assert.Equal(2, (await Services.EnrollmentService.GetByGroupAsync(group.Id)).Count());

@@ -136,7 +136,12 @@ public class ImportExportService
                 }
 
                 // Enroll into group
-                await _enrollmentService.EnrollAsync(student.Id, groupId, cycleId);
+                var enroll = await _enrollmentService.EnrollAsync(student.Id, groupId, cycleId);
+                if (!enroll.ok)
+                {
+                    result.Errors.Add($"Fila {rowIdx}: {enroll.error}");
+                    continue;
+                }
                 result.ImportedCount++;
             }
             catch (Exception ex)
@@ -206,7 +211,12 @@ public class ImportExportService
                     student = existing;
                 }
 
-                await _enrollmentService.EnrollAsync(student.Id, groupId, cycleId);
+                var enroll = await _enrollmentService.EnrollAsync(student.Id, groupId, cycleId);
+                if (!enroll.ok)
+                {
+                    result.Errors.Add($"Fila {rowIdx}: {enroll.error}");
+                    continue;
+                }
                 result.ImportedCount++;
             }
             catch (Exception ex)

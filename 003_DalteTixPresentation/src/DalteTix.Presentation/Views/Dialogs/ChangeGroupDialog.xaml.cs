@@ -32,7 +32,13 @@ public partial class ChangeGroupDialog : Window
             return;
         }
 
-        var (ok, error) = await App.Services.EnrollmentService.ChangeGroupAsync(_studentId, _cycle.Id, group.Id, TxtNotas.Text.Trim());
+        bool ok;
+        string? error;
+        // Sin grupo actual (sin inscripción activa en el ciclo): se inscribe en el grupo elegido.
+        if (_currentGroupId is null)
+            (ok, _, error) = await App.Services.EnrollmentService.EnrollAsync(_studentId, group.Id, _cycle.Id);
+        else
+            (ok, error) = await App.Services.EnrollmentService.ChangeGroupAsync(_studentId, _cycle.Id, group.Id, TxtNotas.Text.Trim());
         if (!ok)
         {
             MessageBox.Show(error ?? "Error al cambiar de grupo.", "Error", MessageBoxButton.OK, MessageBoxImage.Error);

@@ -239,7 +239,7 @@ public partial class ActivitiesPage : Page
 
             TxtNombreActividad.Text = "";
             await LoadActivitiesAsync();
-            CboActividades.SelectedItem = result.Activity;
+            CboActividades.SelectedValue = result.Activity.Id;
             
             MessageBox.Show($"Actividad '{nombre}' creada exitosamente.", "Éxito", MessageBoxButton.OK, MessageBoxImage.Information);
         }
