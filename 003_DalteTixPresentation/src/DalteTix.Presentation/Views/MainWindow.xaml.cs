@@ -23,6 +23,8 @@ public partial class MainWindow : Window
             "Materias" => new SubjectsPage(),
             "Asistencia" => new AttendancePage(),
             "Actividades" => new ActivitiesPage(),
+            "Bitacora" => new DisciplinePage(),
+            "Evaluacion" => new EvaluationPage(),
             "Calificaciones" => new GradeBookPage(),
             "ImportarExportar" => new ImportExportPage(),
             "Auditoria" => new AuditPage(),

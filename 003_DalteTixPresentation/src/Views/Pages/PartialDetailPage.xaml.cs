@@ -19,6 +19,7 @@ public partial class PartialDetailPage : Page
 {
     private readonly Guid _studentId;
     private readonly Guid _groupSubjectId;
+    private decimal _finalCalculated;
 
     public PartialDetailPage(Guid studentId, Guid groupSubjectId)
     {
@@ -45,6 +46,8 @@ public partial class PartialDetailPage : Page
         foreach (var partial in (await App.Services.PartialService.GetByGroupSubjectAsync(_groupSubjectId)).OrderBy(p => p.Number))
             rows.Add(new PartialGradeRow { Partial = partial, Result = await AcademicHelper.CalculatePartialAsync(config, _studentId, partial) });
         GridParciales.ItemsSource = rows;
+        _finalCalculated = GradeCalculationEngine.CalculateFinal(rows.Select(r => r.Result));
+        TxtFinal.Text = $"Calificación final calculada: {GradeCalculationEngine.Round(_finalCalculated).ToString("F1")}";
     }
 
     private async void OnApplyRecovery(object sender, RoutedEventArgs e)
@@ -54,21 +57,39 @@ public partial class PartialDetailPage : Page
             MessageBox.Show("Seleccione un parcial.", "Validación", MessageBoxButton.OK, MessageBoxImage.Warning);
             return;
         }
-        if (!decimal.TryParse(TxtCalificacion.Text.Trim(), System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out var grade))
-        {
-            MessageBox.Show("Escriba una calificación numérica (ej. 8.5).", "Validación", MessageBoxButton.OK, MessageBoxImage.Warning);
-            return;
-        }
+        if (!TryReadGrade(out var grade)) return;
 
         var (success, error) = await App.Services.RecoveryService.ApplyPartialRecoveryAsync(
             row.Partial.Id, _studentId, row.Result.CalculatedGrade, grade, TxtRazon.Text.Trim());
+        await ShowRecoveryResultAsync(success, error, $"Recuperación aplicada en {row.Nombre}.");
+    }
+
+    private async void OnApplyCourseRecovery(object sender, RoutedEventArgs e)
+    {
+        if (!TryReadGrade(out var grade)) return;
+
+        var (success, error) = await App.Services.RecoveryService.ApplyCourseRecoveryAsync(
+            _groupSubjectId, _studentId, _finalCalculated, grade, TxtRazon.Text.Trim());
+        await ShowRecoveryResultAsync(success, error, "Recuperación de curso aplicada.");
+    }
+
+    private bool TryReadGrade(out decimal grade)
+    {
+        if (decimal.TryParse(TxtCalificacion.Text.Trim(), System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out grade))
+            return true;
+        MessageBox.Show("Escriba una calificación numérica (ej. 8.5).", "Validación", MessageBoxButton.OK, MessageBoxImage.Warning);
+        return false;
+    }
+
+    private async Task ShowRecoveryResultAsync(bool success, string? error, string message)
+    {
         if (!success)
         {
             MessageBox.Show(error, "Error", MessageBoxButton.OK, MessageBoxImage.Error);
             return;
         }
 
-        MessageBox.Show($"Recuperación aplicada en {row.Nombre}.", "Recuperación", MessageBoxButton.OK, MessageBoxImage.Information);
+        MessageBox.Show(message, "Recuperación", MessageBoxButton.OK, MessageBoxImage.Information);
         TxtCalificacion.Text = "";
         TxtRazon.Text = "";
         await LoadPartialsAsync();
