@@ -31,6 +31,10 @@ public class ImportExportTests : ServiceTestBase
         Assert.Equal(3, (await Services.StudentService.GetAllAsync()).Count());
         Assert.Single(await Services.EnrollmentService.GetByGroupAsync(other.Id));
         Assert.Equal(2, (await Services.EnrollmentService.GetByGroupAsync(group.Id)).Count());
+
+        File.WriteAllText(csv, "Matrícula,Nombre,Primer Apellido,Segundo Apellido\n20260005,Rosa,Vega,Mora\n");
+        Assert.Equal(1, (await Services.ImportExport.ImportStudentsAsync(csv, cycle.Id, other.Id)).ImportedCount);
+        Assert.Equal("Rosa Vega Mora", (await Services.StudentService.GetByMatriculaAsync("20260005"))!.NombreCompleto);
     }
 
     private static List<GradeExportRow> Rows(int count) => Enumerable.Range(1, count).Select(i => new GradeExportRow

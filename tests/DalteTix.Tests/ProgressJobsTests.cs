@@ -93,6 +93,17 @@ public class ProgressJobsTests : ServiceTestBase
         var dept = Assert.Single(await Services.Exams.GetDepartmentalGradesByExamAsync(deptExam.Id));
         Assert.Equal((7.5m, true), (dept.Score, dept.ImportedFromFile));
         Assert.Equal(deptExam.Id, (await Services.ExamService.GetDepartmentalExamAsync(partial.Id))!.Id);
+
+        // A changed observation is re-saved, and a new score through the service keeps it.
+        var internalGrade = (await Services.Exams.GetInternalGradeAsync(internalExam.Id, student.Id))!;
+        internalGrade.Observacion = "Revisado con el alumno";
+        await Services.Exams.UpsertInternalGradeAsync(internalGrade);
+        dept.Observacion = "Capturado a mano";
+        await Services.Exams.UpsertDepartmentalGradeAsync(dept);
+        await Services.ExamService.SetInternalGradeAsync(internalExam.Id, student.Id, 40m);
+        await Services.ExamService.SetDepartmentalGradeAsync(deptExam.Id, student.Id, 8m);
+        Assert.Equal("Revisado con el alumno", (await Services.Exams.GetInternalGradeAsync(internalExam.Id, student.Id))!.Observacion);
+        Assert.Equal("Capturado a mano", (await Services.Exams.GetDepartmentalGradeAsync(deptExam.Id, student.Id))!.Observacion);
     }
 
     // Gathers a student's partial as GradeBookPage does and runs the engine on it.

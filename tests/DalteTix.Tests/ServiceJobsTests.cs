@@ -78,10 +78,11 @@ public class AccountAndCatalogTests : ServiceTestBase
         Assert.False((await Services.StudentService.CreateAsync("A001", "Beto", "Gil")).Success);
 
         stored.Telefono = "555-0101";
+        stored.FechaNacimiento = new DateTime(2012, 3, 4);
         await Services.StudentService.UpdateAsync(stored);
         await Services.StudentService.ChangeStatusAsync(stored, StudentStatus.Inactivo, "Baja temporal");
         var changed = await Services.StudentService.GetByIdAsync(student!.Id);
-        Assert.Equal(("555-0101", StudentStatus.Inactivo), (changed!.Telefono, changed.Estado));
+        Assert.Equal(("555-0101", new DateTime(2012, 3, 4), StudentStatus.Inactivo), (changed!.Telefono, changed.FechaNacimiento, changed.Estado));
 
         await Services.StudentService.DeleteAsync(student.Id);
         Assert.Empty(await Services.StudentService.GetAllAsync());

@@ -348,7 +348,7 @@ public class ExamService
         var grade = new InternalExamGrade
         {
             Id = existing?.Id ?? Guid.NewGuid(), InternalExamId = examId,
-            StudentId = studentId, Score = score,
+            StudentId = studentId, Score = score, Observacion = existing?.Observacion,
             CreatedAt = existing?.CreatedAt ?? DateTime.UtcNow, UpdatedAt = DateTime.UtcNow
         };
         await _repo.UpsertInternalGradeAsync(grade);
@@ -360,7 +360,7 @@ public class ExamService
         var grade = new DepartmentalExamGrade
         {
             Id = existing?.Id ?? Guid.NewGuid(), DepartmentalExamId = examId,
-            StudentId = studentId, Score = score,
+            StudentId = studentId, Score = score, Observacion = existing?.Observacion,
             ImportedFromFile = importedFromFile,
             CreatedAt = existing?.CreatedAt ?? DateTime.UtcNow, UpdatedAt = DateTime.UtcNow
         };

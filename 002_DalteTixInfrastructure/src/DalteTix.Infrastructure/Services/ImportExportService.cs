@@ -183,8 +183,8 @@ public class ImportExportService
                 var h = kvp.Key.ToLowerInvariant();
                 var v = kvp.Value?.ToString()?.Trim() ?? "";
                 if (h.Contains("matr") || (h.Contains("id") && !h.Contains("apellido"))) matricula = v;
-                else if (h.Contains("paterno")) paterno = v;
-                else if (h.Contains("materno")) materno = v;
+                else if (h.Contains("paterno") || h.Contains("primer apellido")) paterno = v;
+                else if (h.Contains("materno") || h.Contains("segundo apellido")) materno = v;
                 else if (h.Contains("nombre")) nombre = v;
             }
 

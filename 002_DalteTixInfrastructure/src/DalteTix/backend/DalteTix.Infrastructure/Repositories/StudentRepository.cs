@@ -53,11 +53,11 @@ VALUES (@Id, @Matricula, @Nombre, @ApellidoPaterno, @ApellidoMaterno, @CURP, @Fe
         using var conn = _db.CreateConnection();
         await conn.ExecuteAsync(
             @"UPDATE Students SET Matricula=@Matricula, Nombre=@Nombre, ApellidoPaterno=@ApellidoPaterno,
-ApellidoMaterno=@ApellidoMaterno, CURP=@CURP, Telefono=@Telefono, ContactoTutor=@ContactoTutor,
+ApellidoMaterno=@ApellidoMaterno, CURP=@CURP, FechaNacimiento=@FechaNacimiento, Telefono=@Telefono, ContactoTutor=@ContactoTutor,
 Estado=@Estado, UpdatedAt=@UpdatedAt, UpdatedBy=@UpdatedBy
 WHERE Id=@Id",
             new { Id = student.Id.ToString(), student.Matricula, student.Nombre, student.ApellidoPaterno,
-                  student.ApellidoMaterno, student.CURP, student.Telefono, student.ContactoTutor,
+                  student.ApellidoMaterno, student.CURP, FechaNacimiento = student.FechaNacimiento?.ToString("O"), student.Telefono, student.ContactoTutor,
                   Estado = student.Estado.ToString(), UpdatedAt = student.UpdatedAt.ToString("O"), student.UpdatedBy });
     }
 

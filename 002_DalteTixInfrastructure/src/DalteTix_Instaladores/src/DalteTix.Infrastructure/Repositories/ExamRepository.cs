@@ -49,7 +49,7 @@ public class ExamRepository : IExamRepository
         await conn.ExecuteAsync("""
             INSERT INTO InternalExamGrades (Id, InternalExamId, StudentId, Score, Observacion, CreatedAt, UpdatedAt)
             VALUES (@Id, @ExamId, @StudentId, @Score, @Obs, @CreatedAt, @UpdatedAt)
-            ON CONFLICT(InternalExamId, StudentId) DO UPDATE SET Score=excluded.Score, UpdatedAt=excluded.UpdatedAt
+            ON CONFLICT(InternalExamId, StudentId) DO UPDATE SET Score=excluded.Score, Observacion=excluded.Observacion, UpdatedAt=excluded.UpdatedAt
             """, new { Id = grade.Id.ToString(), ExamId = grade.InternalExamId.ToString(),
                        StudentId = grade.StudentId.ToString(), grade.Score, Obs = grade.Observacion,
                        CreatedAt = grade.CreatedAt.ToString("O"), UpdatedAt = grade.UpdatedAt.ToString("O") });
@@ -94,7 +94,7 @@ public class ExamRepository : IExamRepository
         await conn.ExecuteAsync("""
             INSERT INTO DepartmentalExamGrades (Id, DepartmentalExamId, StudentId, Score, Observacion, ImportedFromFile, CreatedAt, UpdatedAt)
             VALUES (@Id, @ExamId, @StudentId, @Score, @Obs, @Imported, @CreatedAt, @UpdatedAt)
-            ON CONFLICT(DepartmentalExamId, StudentId) DO UPDATE SET Score=excluded.Score, ImportedFromFile=excluded.ImportedFromFile, UpdatedAt=excluded.UpdatedAt
+            ON CONFLICT(DepartmentalExamId, StudentId) DO UPDATE SET Score=excluded.Score, Observacion=excluded.Observacion, ImportedFromFile=excluded.ImportedFromFile, UpdatedAt=excluded.UpdatedAt
             """, new { Id = grade.Id.ToString(), ExamId = grade.DepartmentalExamId.ToString(),
                        StudentId = grade.StudentId.ToString(), grade.Score, Obs = grade.Observacion,
                        Imported = grade.ImportedFromFile, CreatedAt = grade.CreatedAt.ToString("O"), UpdatedAt = grade.UpdatedAt.ToString("O") });
