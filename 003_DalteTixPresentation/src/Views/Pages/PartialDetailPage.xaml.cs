@@ -75,7 +75,7 @@ public partial class PartialDetailPage : Page
 
     private bool TryReadGrade(out decimal grade)
     {
-        if (decimal.TryParse(TxtCalificacion.Text.Trim(), System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out grade))
+        if (decimal.TryParse(TxtCalificacion.Text.Trim().Replace(',', '.'), System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out grade))
             return true;
         MessageBox.Show("Escriba una calificación numérica (ej. 8.5).", "Validación", MessageBoxButton.OK, MessageBoxImage.Warning);
         return false;

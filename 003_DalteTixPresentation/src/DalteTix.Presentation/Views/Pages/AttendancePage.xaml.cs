@@ -120,7 +120,7 @@ public partial class AttendancePage : Page
         try
         {
             var students = await AcademicHelper.GetActiveStudentsAsync(groupId);
-            _rows = new ObservableCollection<AttendanceRowDto>();
+            var rows = new ObservableCollection<AttendanceRowDto>();
 
             // Existing session for selected parcial & date?
             var selectedPartial = CboParciales.SelectedItem as Partial;
@@ -156,9 +156,10 @@ public partial class AttendancePage : Page
                     row.Observacion = record.Observacion;
                 }
 
-                _rows.Add(row);
+                rows.Add(row);
             }
 
+            _rows = rows;
             GridAsistencia.ItemsSource = _rows;
             TxtStatus.Text = $"{_rows.Count} alumnos listos para pase de lista.";
         }

@@ -34,13 +34,14 @@ public partial class DashboardPage : System.Windows.Controls.Page
                 var groupSubjects = await App.Services.GroupSubjectService.GetByCycleAsync(cycle.Id);
                 var assignmentRows = new List<AssignmentRow>();
                 var totalAlumnos = 0;
+                var countedGroups = new HashSet<Guid>();
                 var totalParciales = 0;
 
                 foreach (var gs in groupSubjects)
                 {
                     var group = await App.Services.GroupService.GetByIdAsync(gs.GroupId);
                     var enrollments = await App.Services.EnrollmentService.GetByGroupAsync(gs.GroupId);
-                    totalAlumnos += enrollments.Count(e => e.Status == DalteTix.Domain.Entities.EnrollmentStatus.Activo);
+                    if (countedGroups.Add(gs.GroupId)) totalAlumnos += enrollments.Count(e => e.Status == DalteTix.Domain.Entities.EnrollmentStatus.Activo);
 
                     var partials = await App.Services.PartialService.GetByGroupSubjectAsync(gs.Id);
                     var activePartial = partials.FirstOrDefault(p => p.Status == DalteTix.Domain.Entities.PartialStatus.Open);

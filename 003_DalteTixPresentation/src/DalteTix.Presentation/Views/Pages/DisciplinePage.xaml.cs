@@ -150,7 +150,7 @@ public partial class DisciplinePage : Page
             MessageBox.Show("Por favor escribe el concepto de la participación (ej. Pasó al pizarrón).", "Validación", MessageBoxButton.OK, MessageBoxImage.Warning);
             return;
         }
-        if (!decimal.TryParse(TxtPuntos.Text.Trim(), NumberStyles.Number, CultureInfo.InvariantCulture, out var points))
+        if (!decimal.TryParse(TxtPuntos.Text.Trim().Replace(',', '.'), NumberStyles.Number, CultureInfo.InvariantCulture, out var points))
         {
             MessageBox.Show("Escribe los puntos como un número (ej. 1 o 0.5).", "Validación", MessageBoxButton.OK, MessageBoxImage.Warning);
             return;
@@ -189,7 +189,7 @@ public partial class DisciplinePage : Page
             MessageBox.Show("Por favor escribe el concepto de la incidencia.", "Validación", MessageBoxButton.OK, MessageBoxImage.Warning);
             return;
         }
-        if (!decimal.TryParse(TxtPenalidad.Text.Trim(), NumberStyles.Number, CultureInfo.InvariantCulture, out var penalty))
+        if (!decimal.TryParse(TxtPenalidad.Text.Trim().Replace(',', '.'), NumberStyles.Number, CultureInfo.InvariantCulture, out var penalty))
         {
             MessageBox.Show("Escribe la penalidad como un número (ej. 0.5).", "Validación", MessageBoxButton.OK, MessageBoxImage.Warning);
             return;
@@ -218,7 +218,7 @@ public partial class DisciplinePage : Page
             MessageBox.Show("Por favor escribe el nombre del tipo de incidencia (ej. Uso de celular).", "Validación", MessageBoxButton.OK, MessageBoxImage.Warning);
             return;
         }
-        if (!decimal.TryParse(TxtPenalidadTipo.Text.Trim(), NumberStyles.Number, CultureInfo.InvariantCulture, out var penalty))
+        if (!decimal.TryParse(TxtPenalidadTipo.Text.Trim().Replace(',', '.'), NumberStyles.Number, CultureInfo.InvariantCulture, out var penalty))
         {
             MessageBox.Show("Escribe la penalidad predeterminada como un número (ej. 0.5).", "Validación", MessageBoxButton.OK, MessageBoxImage.Warning);
             return;

@@ -105,7 +105,7 @@ public partial class EvaluationPage : Page
     private static string Format(decimal value) => value.ToString("0.##", CultureInfo.InvariantCulture);
 
     private static bool TryParse(string text, out decimal value) =>
-        decimal.TryParse(text.Trim(), NumberStyles.Number, CultureInfo.InvariantCulture, out value);
+        decimal.TryParse(text.Trim().Replace(',', '.'), NumberStyles.Number, CultureInfo.InvariantCulture, out value);
 
     // Una celda en blanco no guarda calificación.
     private static bool TryParseScore(string text, out decimal? score)

@@ -45,11 +45,11 @@ public partial class GroupsPage : Page
     {
         if (CboCiclo.SelectedItem is not Domain.Entities.SchoolCycle ciclo) return;
         var groups = await App.Services.GroupService.GetByCycleAsync(ciclo.Id);
-        _allRows = new List<GroupRow>();
+        var rows = new List<GroupRow>();
         foreach (var g in groups)
         {
             var enrollments = await App.Services.EnrollmentService.GetByGroupAsync(g.Id);
-            _allRows.Add(new GroupRow
+            rows.Add(new GroupRow
             {
                 Id         = g.Id,
                 Nombre     = g.Nombre,
@@ -59,6 +59,7 @@ public partial class GroupsPage : Page
                 Estado     = g.Activo ? "Activo" : "Inactivo"
             });
         }
+        _allRows = rows;
         ApplyFilter();
     }
 

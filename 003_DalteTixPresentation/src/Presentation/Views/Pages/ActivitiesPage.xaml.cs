@@ -222,7 +222,7 @@ public partial class ActivitiesPage : Page
         }
 
         decimal maxScore = 10m;
-        if (decimal.TryParse(TxtPuntajeMax.Text.Trim(), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out var parsedMax))
+        if (TryParseScore(TxtPuntajeMax.Text, out var parsedMax))
         {
             maxScore = parsedMax;
         }
@@ -258,6 +258,13 @@ public partial class ActivitiesPage : Page
             return;
         }
 
+        var invalid = _rows.FirstOrDefault(r => !string.IsNullOrWhiteSpace(r.CalificacionTexto) && !TryParseScore(r.CalificacionTexto, out _));
+        if (invalid is not null)
+        {
+            MessageBox.Show($"La calificación de {invalid.NombreCompleto} no es un número válido. No se guardó ninguna calificación.", "Validación", MessageBoxButton.OK, MessageBoxImage.Warning);
+            return;
+        }
+
         BtnSave.IsEnabled = false;
         try
         {
@@ -265,8 +272,7 @@ public partial class ActivitiesPage : Page
             foreach (var r in _rows)
             {
                 decimal? score = null;
-                if (!string.IsNullOrWhiteSpace(r.CalificacionTexto) && 
-                    decimal.TryParse(r.CalificacionTexto.Trim(), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out var val))
+                if (!string.IsNullOrWhiteSpace(r.CalificacionTexto) && TryParseScore(r.CalificacionTexto, out var val))
                 {
                     score = System.Math.Min(selectedActivity.MaxScore, System.Math.Max(0, val));
                 }
@@ -287,4 +293,8 @@ public partial class ActivitiesPage : Page
             BtnSave.IsEnabled = true;
         }
     }
+
+    // Acepta la coma como separador decimal ("8,5"), como se escribe en español.
+    private static bool TryParseScore(string text, out decimal value) =>
+        decimal.TryParse(text.Trim().Replace(',', '.'), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out value);
 }
