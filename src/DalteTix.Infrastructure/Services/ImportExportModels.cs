@@ -1,11 +1,3 @@
-using Microsoft.Data.Sqlite;
-using ClosedXML.Excel;
-using CsvHelper;
-using CsvHelper.Configuration;
-using DalteTix.Domain.Entities;
-using DalteTix.Application.Interfaces;
-using DalteTix.Application.Services;
-
 namespace DalteTix.Infrastructure.Services;
 
 public class ImportResult
