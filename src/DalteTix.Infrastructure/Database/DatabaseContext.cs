@@ -44,11 +44,8 @@ public class DatabaseContext
 
         foreach (var resourceName in resourceNames)
         {
-            var migrationName = Path.GetFileNameWithoutExtension(
-                resourceName.Split('.').Last());
             // Strip .sql from resource name: e.g. "Migrations.001_InitialSchema.sql" -> "001_InitialSchema"
-            var parts = resourceName.Split('.');
-            migrationName = parts[^2]; // second-to-last part in resource path
+            var migrationName = resourceName.Split('.')[^2]; // second-to-last part in resource path
 
             if (applied.Contains(migrationName))
                 continue;

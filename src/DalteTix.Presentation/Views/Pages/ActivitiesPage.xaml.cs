@@ -11,7 +11,7 @@ using DalteTix.Presentation;
 namespace DalteTix.Presentation.Views.Pages;
 
 /// <summary>
-/// ActivitiesPage = Captura de actividades y actividades por parcial.
+/// ActivitiesPage = Captura de actividades y sus calificaciones por parcial.
 /// </summary>
 public partial class ActivitiesPage : Page
 {

@@ -1,10 +1,4 @@
-using System;
 using System.ComponentModel;
-using System.Windows;
-using System.Windows.Controls;
-using DalteTix.Domain.Entities;
-using DalteTix.Presentation.Helpers;
-using DalteTix.Presentation;
 
 namespace DalteTix.Presentation.Views.Pages;
 

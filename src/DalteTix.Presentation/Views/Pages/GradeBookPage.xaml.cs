@@ -156,16 +156,6 @@ public partial class GradeBookPage : Page
         GridGrades.ItemsSource = rows;
     }
 
-    private Task<InternalExamGrade?> GetInternalGradeAsync(Guid examId, Guid studentId)
-    {
-        return Task.FromResult<InternalExamGrade?>(null!);
-    }
-
-    private async Task<DepartmentalExamGrade?> GetDepartmentalGradeAsync(Guid examId, Guid studentId)
-    {
-        return null!;
-    }
-
     private void OnRowDoubleClick(object sender, MouseButtonEventArgs e)
     {
         if (GridGrades.SelectedItem is GradeBookRow row)
