@@ -20,6 +20,9 @@ public class AccountAndCatalogTests : ServiceTestBase
         Assert.Equal("Contraseña incorrecta.", (await Services.Auth.LoginAsync("ana", "otra-contraseña")).ErrorMessage);
         Assert.False((await Services.Auth.LoginAsync("nadie", Password)).Success);
         Assert.False((await Services.Auth.RegisterAsync("ANA", Password, "Otra", "Ana")).Success);
+        Assert.Equal("El nombre de usuario ya existe.", (await Services.Auth.RegisterAsync(" Ana ", Password, "Otra", "Ana")).ErrorMessage);
+        Assert.True((await Services.Auth.RegisterAsync("Núñez", Password, "Eva", "Núñez")).Success);
+        Assert.True((await Services.Auth.LoginAsync("NÚÑEZ", Password)).Success);
         Assert.False((await Services.Auth.RegisterAsync("beto", "corta", "Beto", "Gil")).Success);
 
         var stored = await Services.Users.GetByIdAsync(registered.User.Id);
@@ -76,6 +79,7 @@ public class AccountAndCatalogTests : ServiceTestBase
 
         Assert.Equal("La matrícula es obligatoria.", (await Services.StudentService.CreateAsync(" ", "Beto", "Gil")).Message);
         Assert.False((await Services.StudentService.CreateAsync("A001", "Beto", "Gil")).Success);
+        Assert.False((await Services.StudentService.CreateAsync("A001 ", "Beto", "Gil")).Success);
 
         stored.Telefono = "555-0101";
         stored.FechaNacimiento = new DateTime(2012, 3, 4);

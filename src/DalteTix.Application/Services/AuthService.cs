@@ -23,7 +23,7 @@ public class AuthService
 
     public async Task<LoginResult> LoginAsync(string username, string password)
     {
-        var user = await _users.GetByUsernameAsync(username);
+        var user = await _users.GetByUsernameAsync(username.Trim().ToLowerInvariant());
         if (user == null || !user.Activo)
             return new LoginResult(false, null, "Usuario no encontrado o inactivo.");
 
@@ -50,7 +50,7 @@ public class AuthService
     /// No requiere iniciar sesión — cualquiera puede registrarse desde cero.</summary>
     public async Task<RegisterResult> RegisterAsync(string username, string password, string nombre, string apellidos, string? email = null)
     {
-        var existing = await _users.GetByUsernameAsync(username);
+        var existing = await _users.GetByUsernameAsync(username.Trim().ToLowerInvariant());
         if (existing != null) return new RegisterResult(false, null, "El nombre de usuario ya existe.");
         if (string.IsNullOrWhiteSpace(password) || password.Length < 8) return new RegisterResult(false, null, "La contraseña debe tener al menos 8 caracteres.");
 

@@ -27,7 +27,7 @@ public class StudentService
         if (string.IsNullOrWhiteSpace(matricula))
             return (false, null, "La matrícula es obligatoria.");
 
-        if (await _students.MatriculaExistsAsync(matricula))
+        if (await _students.MatriculaExistsAsync(matricula.Trim()))
             return (false, null, $"La matrícula '{matricula}' ya existe.");
 
         var student = new Student
