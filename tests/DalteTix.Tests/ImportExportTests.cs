@@ -18,6 +18,15 @@ public class ImportExportTests : ServiceTestBase
         var maria = await Services.StudentService.GetByMatriculaAsync("20260002");
         Assert.Equal("María Elena Gómez Sánchez", maria!.NombreCompleto);
 
+        // A blank row in the sheet: each error names the row where the sheet has it.
+        using (var workbook = new XLWorkbook(template))
+        {
+            workbook.Worksheet(1).Row(2).InsertRowsBelow(1);
+            workbook.Save();
+        }
+        var again = await Services.ImportExport.ImportStudentsAsync(template, cycle.Id, group.Id);
+        Assert.StartsWith("Fila 4: El alumno ya está inscrito", again.Errors[1]);
+
         var other = await Services.GroupService.CreateAsync(cycle.Id, "2A", "2");
         var csv = Path.Combine(Folder, "alumnos.csv");
         File.WriteAllText(csv, "Matrícula,Nombre,Apellido Paterno,Apellido Materno\n" +

@@ -94,6 +94,14 @@ public class ProgressJobsTests : ServiceTestBase
         Assert.Equal((7.5m, true), (dept.Score, dept.ImportedFromFile));
         Assert.Equal(deptExam.Id, (await Services.ExamService.GetDepartmentalExamAsync(partial.Id))!.Id);
 
+        // A rescheduled exam keeps its new date.
+        internalExam.Date = new DateTime(2026, 9, 15);
+        deptExam.Date = new DateTime(2026, 9, 22);
+        await Services.Exams.UpdateInternalExamAsync(internalExam);
+        await Services.Exams.UpdateDepartmentalExamAsync(deptExam);
+        Assert.Equal((internalExam.Date, deptExam.Date), ((await Services.ExamService.GetInternalExamAsync(partial.Id))!.Date,
+            (await Services.ExamService.GetDepartmentalExamAsync(partial.Id))!.Date));
+
         // A changed observation is re-saved, and a new score through the service keeps it.
         var internalGrade = (await Services.Exams.GetInternalGradeAsync(internalExam.Id, student.Id))!;
         internalGrade.Observacion = "Revisado con el alumno";

@@ -31,8 +31,8 @@ public class ExamRepository : IExamRepository
     public async Task UpdateInternalExamAsync(InternalExam exam)
     {
         using var conn = _db.CreateConnection();
-        await conn.ExecuteAsync("UPDATE InternalExams SET Name=@Name, MaxScore=@MaxScore, Active=@Active WHERE Id=@Id",
-            new { Id = exam.Id.ToString(), exam.Name, exam.MaxScore, exam.Active });
+        await conn.ExecuteAsync("UPDATE InternalExams SET Name=@Name, Date=@Date, MaxScore=@MaxScore, Active=@Active WHERE Id=@Id",
+            new { Id = exam.Id.ToString(), exam.Name, Date = exam.Date?.ToString("O"), exam.MaxScore, exam.Active });
     }
 
     public async Task<InternalExamGrade?> GetInternalGradeAsync(Guid examId, Guid studentId)
@@ -76,8 +76,8 @@ public class ExamRepository : IExamRepository
     public async Task UpdateDepartmentalExamAsync(DepartmentalExam exam)
     {
         using var conn = _db.CreateConnection();
-        await conn.ExecuteAsync("UPDATE DepartmentalExams SET Name=@Name, MaxScore=@MaxScore, Active=@Active WHERE Id=@Id",
-            new { Id = exam.Id.ToString(), exam.Name, exam.MaxScore, exam.Active });
+        await conn.ExecuteAsync("UPDATE DepartmentalExams SET Name=@Name, Date=@Date, MaxScore=@MaxScore, Active=@Active WHERE Id=@Id",
+            new { Id = exam.Id.ToString(), exam.Name, Date = exam.Date?.ToString("O"), exam.MaxScore, exam.Active });
     }
 
     public async Task<DepartmentalExamGrade?> GetDepartmentalGradeAsync(Guid examId, Guid studentId)

@@ -86,7 +86,7 @@ public class ImportExportService
 
         foreach (var row in rows)
         {
-            rowIdx++;
+            rowIdx = row.RowNumber();
             result.TotalRows++;
 
             var matricula = colMatricula > 0 ? row.Cell(colMatricula).GetString().Trim() : $"M{result.TotalRows:D4}";
