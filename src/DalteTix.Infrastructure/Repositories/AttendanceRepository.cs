@@ -33,6 +33,13 @@ public class AttendanceRepository : IAttendanceRepository
             """, new { Id = session.Id.ToString(), PartialId = session.PartialId.ToString(), GroupSubjectId = session.GroupSubjectId.ToString(), Date = session.Date.ToString("O"), session.Description, CreatedAt = session.CreatedAt.ToString("O") });
     }
 
+    public async Task UpdateSessionAsync(ClassSession session)
+    {
+        using var conn = _db.CreateConnection();
+        await conn.ExecuteAsync("UPDATE ClassSessions SET Description=@Description WHERE Id=@Id",
+            new { Id = session.Id.ToString(), session.Description });
+    }
+
     public async Task<IEnumerable<AttendanceRecord>> GetRecordsBySessionAsync(Guid sessionId)
     {
         using var conn = _db.CreateConnection();

@@ -77,7 +77,8 @@ public static class AcademicHelper
 
         if (gs == null)
         {
-            var (success, newGs, _) = await App.Services!.GroupSubjectService.CreateAsync(cycleId, groupId, subjectId, teacherId);
+            var (success, newGs, error) = await App.Services!.GroupSubjectService.CreateAsync(cycleId, groupId, subjectId, teacherId);
+            if (!success || newGs == null) throw new InvalidOperationException(error ?? "No se pudo asignar la materia al grupo.");
             gs = newGs;
         }
 
@@ -105,7 +106,7 @@ public static class AcademicHelper
     public static async Task<(GroupSubject GroupSubject, List<Partial> Partials)> EnsureGroupSubjectAndPartialsAsync(Guid cycleId, Guid groupId)
     {
         var subjects = await GetSubjectsForGroupAsync(cycleId, groupId);
-        var firstSubjectId = subjects.First().Id;
+        var firstSubjectId = (subjects.FirstOrDefault() ?? throw new InvalidOperationException("El grupo no tiene materias asignadas.")).Id;
         return await EnsureGroupSubjectAndPartialsAsync(cycleId, groupId, firstSubjectId);
     }
 

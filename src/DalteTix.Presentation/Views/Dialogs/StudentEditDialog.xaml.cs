@@ -33,7 +33,10 @@ public partial class StudentEditDialog : Window
                 CboGrupo.DisplayMemberPath = "Nombre";
             }
         }
-        catch { }
+        catch (Exception ex)
+        {
+            MessageBox.Show($"Error al cargar grupos: {ex.Message}", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+        }
 
         if (_editingStudent != null)
         {

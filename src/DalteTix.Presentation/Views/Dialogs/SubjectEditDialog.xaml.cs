@@ -73,6 +73,7 @@ public partial class SubjectEditDialog : Window
                     MessageBox.Show(message ?? "Error al crear la materia.", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                     return;
                 }
+                if (!activa) await App.Services!.SubjectService.ToggleStatusAsync(subject);
                 ResultSubject = subject;
             }
 

@@ -81,6 +81,10 @@ public partial class ActivitiesPage : Page
                 {
                     CboMaterias.SelectedIndex = 0;
                 }
+                else
+                {
+                    CboParciales.ItemsSource = null;
+                }
             }
             catch (System.Exception ex)
             {
@@ -225,6 +229,11 @@ public partial class ActivitiesPage : Page
         if (TryParseScore(TxtPuntajeMax.Text, out var parsedMax))
         {
             maxScore = parsedMax;
+        }
+        else if (!string.IsNullOrWhiteSpace(TxtPuntajeMax.Text))
+        {
+            MessageBox.Show("El puntaje máximo no es un número válido (ej. 10 o 8,5).", "Validación", MessageBoxButton.OK, MessageBoxImage.Warning);
+            return;
         }
 
         try

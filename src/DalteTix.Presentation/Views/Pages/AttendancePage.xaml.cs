@@ -67,6 +67,8 @@ public partial class AttendancePage : Page
 
             if (subjects.Any())
                 CboMaterias.SelectedIndex = 0;
+            else
+                CboParciales.ItemsSource = null;
         }
         catch (Exception ex)
         {
@@ -138,6 +140,10 @@ public partial class AttendancePage : Page
                 var records = await App.Services.AttendanceService.GetRecordsBySessionAsync(existingSession.Id);
                 existingRecords = records.ToDictionary(r => r.StudentId);
                 TxtTemaSesion.Text = existingSession.Description ?? "";
+            }
+            else
+            {
+                TxtTemaSesion.Text = "";
             }
 
             foreach (var student in students)
@@ -230,6 +236,11 @@ public partial class AttendancePage : Page
                 }
 
                 session = created;
+            }
+            else
+            {
+                session.Description = string.IsNullOrEmpty(tema) ? null : tema;
+                await App.Services.Attendance.UpdateSessionAsync(session);
             }
 
             // Save all attendance records

@@ -71,6 +71,7 @@ public partial class DisciplinePage : Page
             var subjects = await AcademicHelper.GetSubjectsForGroupAsync(_activeCycle.Id, group.Id);
             CboMaterias.ItemsSource = subjects;
             if (subjects.Any()) CboMaterias.SelectedIndex = 0;
+            else CboParciales.ItemsSource = null;
         }
         catch (Exception ex)
         {

@@ -70,6 +70,7 @@ public partial class EvaluationPage : Page
             var subjects = await AcademicHelper.GetSubjectsForGroupAsync(_activeCycle.Id, group.Id);
             CboMaterias.ItemsSource = subjects;
             if (subjects.Any()) CboMaterias.SelectedIndex = 0;
+            else { _config = null; CboParciales.ItemsSource = null; }
         }
         catch (Exception ex)
         {
@@ -220,6 +221,11 @@ public partial class EvaluationPage : Page
         if (TryParse(TxtPuntajeMax.Text, out var parsedMax))
         {
             maxScore = parsedMax;
+        }
+        else if (!string.IsNullOrWhiteSpace(TxtPuntajeMax.Text))
+        {
+            MessageBox.Show("El puntaje máximo no es un número válido (ej. 10 o 8,5).", "Validación", MessageBoxButton.OK, MessageBoxImage.Warning);
+            return;
         }
 
         BtnSave.IsEnabled = false;

@@ -101,9 +101,12 @@ namespace DalteTix.Presentation.Views.Pages
                     }
                 }
             }
-            catch
+            catch (Exception ex)
             {
                 TxtGrupoStats.Text = $"Grupo: {group.Nombre} ({group.Grado})";
+                CboMaterias.ItemsSource = null;
+                MessageBox.Show($"Error al cargar alumnos y materias del grupo: {ex.Message}",
+                    "Error", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
 

@@ -59,7 +59,11 @@ public partial class StudentsPage : Page
             CboFiltroGrupo.ItemsSource = gruposList;
             CboFiltroGrupo.SelectedIndex = 0;
         }
-        catch { }
+        catch (Exception ex)
+        {
+            System.Windows.MessageBox.Show($"Error al cargar grupos: {ex.Message}", "Error",
+                MessageBoxButton.OK, MessageBoxImage.Error);
+        }
     }
 
     private async Task LoadStudentsAsync()
